@@ -493,7 +493,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                 if (!fDisplayContents)
                 {
                     // With /M each output line is only a matching file name.
-                    fileNameLine = line;
+                    fileNameLine = line.ToLower();
                 }
                 else
                 {

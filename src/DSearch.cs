@@ -441,10 +441,10 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                                 li.num = int.Parse(strResult.Substring(iLineNumStart + 1, iLineNumEnd - iLineNumStart - 1));
 
                                 //get one line
-                                int iContentLength = Math.Min(iLineNumEnd + 20, strResult.Length - iLineNumEnd - 1);
+                                int iContentLength = strResult.Length - iLineNumEnd - 1;
                                 // Offsets of all file-name hits are sorted and ranked, so the next
                                 // hit marks where this line's text ends. The last hit has no
-                                // successor and keeps the Math.Min length.
+                                // successor and runs to the end of strResult.
                                 int iIndexKey = dictPosIndex[iPos];
                                 if (iIndexKey + 1 < listPos.Count)
                                 {
@@ -453,7 +453,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                                 }
 
                                 li.content = strResult.Substring(iLineNumEnd + 1, iContentLength);
-                                if (li.content.EndsWith("\r\n"))
+                                if (li.content.EndsWith("\n"))
                                 {
                                     // TrimEnd removes every trailing CR and LF, not just one pair.
                                     li.content = li.content.TrimEnd("\r\n".ToCharArray());

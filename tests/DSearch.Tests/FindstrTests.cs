@@ -17,6 +17,16 @@ namespace DSearch.Tests
         }
 
         [Fact]
+        public void RegWithDRecoversLinesHoldingWindowsPathsWhole()
+        {
+            Ds ds = new Ds();
+            ds.Write("a.txt", "one\nsee C:\\tools_v2\\bin for the big dogs\nthree dogs\n");
+            ds.Write("LIST.txt", "a.txt\n");
+            ds.Run("/reg", "/d", "/dest", ds.Dir, "/output", "LIST.txt", "dogs");
+            Assert.Equal("1\r\na.txt:2\n[2]see C:\\tools_v2\\bin for the big dogs\n[3]three dogs\n\r\n", ds.Read("LIST.txt"));
+        }
+
+        [Fact]
         public void RegWithoutDListsMatchingNames()
         {
             Ds ds = new Ds();

@@ -14,10 +14,9 @@ namespace DSearch.Tests
         public string Stdout;
         public int ExitCode;
 
-        public string Write(string name, string text)
+        public void Write(string name, string text)
         {
             File.WriteAllText(Path.Combine(Dir, name), text);
-            return name;
         }
 
         public string Read(string name)

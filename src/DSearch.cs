@@ -33,9 +33,9 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
 
         /// <summary>
         /// searchdest[0] is the working directory for the child process; later entries are file
-        /// names relative to it.
+        /// names relative to it. Without /dest it is only the current directory.
         /// </summary>
-        static string[] searchdest = null;
+        static string[] searchdest = { "." };
         static bool regSearch = false; //false means find.exe, true means findstr.exe 
         static string strDirToIndex = "";
         static string strDirIndexToRemove = "";
@@ -43,9 +43,9 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
         static bool ignoreCase = false; //true means a case-insensitive search
 
         /// <summary>
-        /// Also used to read the file list from the output file.
+        /// Also used to read the file list from the output file and to write it and the results.
         /// </summary>
-        static System.Text.Encoding fileNameEncoding = System.Text.Encoding.ASCII;
+        static System.Text.Encoding fileNameEncoding = System.Text.Encoding.UTF8;
 
         class LineInfo
         {
@@ -115,6 +115,12 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
             int queryParts = 0;
             string userText = "";
             string strCommonPath = Environment.CommandLine;
+            // The argument before args[i] and where it starts on the raw command line: first the
+            // program path, then each argument looked up after the one before it.
+            string strPrevArg = Environment.GetCommandLineArgs()[0];
+            int iPrevArg = 0;
+            // A query ends where the next of these switches starts.
+            string[] switchNames = { "/i", "/dest", "/output", "/addindex", "/removeindex", "/reg", "/sort", "/b", "/q", "/s", "/e", "/d", "/n", "/f" };
             for (int i = 0; i < args.Length; i++)
             {
                 // Only the switch is lowercased; switch values and query words keep their case.
@@ -212,22 +218,22 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                         {
                             // joins the rest of the command line, so things like AND and OR and quotes don't get lost
                             bool bfound = false;
-                            // The raw command line is searched for the previous argument, first
-                            // quoted and then bare, and everything after its first occurrence
+                            // The raw command line is searched for the previous argument (the
+                            // program path before the first one), first quoted and then bare, from
+                            // where it starts, and everything after it up to the next switch
                             // becomes the query text, so AND, OR and quotes survive the shell's
                             // splitting. Each later word does this again: "ds /s big dogs" gives
-                            // the terms "big dogs" and then "dogs". At index 0, args[i - 1] is out
-                            // of range, so a query must follow at least one other argument.
-                            string strMark = "\"" + args[i - 1] + "\"";
-                            int iStringStart = strCommonPath.IndexOf(strMark);
+                            // the terms "big dogs" and then "dogs".
+                            string strMark = "\"" + strPrevArg + "\"";
+                            int iStringStart = strCommonPath.IndexOf(strMark, Math.Max(0, iPrevArg - 1));
                             if (iStringStart >= 0)
                             {
                                 bfound = true;
                             }
                             else
                             {
-                                strMark = args[i - 1];
-                                iStringStart = strCommonPath.IndexOf(strMark);
+                                strMark = strPrevArg;
+                                iStringStart = strCommonPath.IndexOf(strMark, iPrevArg);
                                 if (iStringStart >= 0)
                                 {
                                     bfound = true;
@@ -241,12 +247,20 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                             if (bfound)
                             {
                                 string strRest = strCommonPath.Substring(iStringStart + strMark.Length, strCommonPath.Length - iStringStart - strMark.Length).Trim();
+                                for (int j = i + 1; j < args.Length; j++)
+                                {
+                                    int iSwitch = (strRest + " ").IndexOf(" " + args[j] + " ");
+                                    if (Array.IndexOf(switchNames, args[j].ToLower()) >= 0 && iSwitch >= 0)
+                                    {
+                                        strRest = strRest.Substring(0, iSwitch).Trim();
+                                        break;
+                                    }
+                                }
 
                                 //delete the " at the start and end of the string
-                                if (strRest.IndexOf("\"") == 0)
+                                if (strRest.IndexOf("\"") == 0 && strRest.EndsWith("\""))
                                 {
-                                    // When the rest starts with a quote, both its first and its
-                                    // last character are removed.
+                                    // When the rest starts and ends with a quote, both are removed.
                                     strRest = strRest.Substring(1, strRest.Length - 2);
                                 }
                                 if (!regSearch)
@@ -275,6 +289,10 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                             break;
                         }
                 }
+                int iArg = strCommonPath.IndexOf(args[i], Math.Min(iPrevArg + strPrevArg.Length, strCommonPath.Length));
+                if (iArg >= 0)
+                    iPrevArg = iArg;
+                strPrevArg = args[i];
             }
 
             if (bWriteLog)
@@ -291,7 +309,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
             }
 
             //if /d is specified, we assume that they want a ranked search. So, if there is no user query, we turn off /d, since there is no ranking to do.
-            if ((fDisplayContents) && (userQuery.Length == 0))
+            if ((fDisplayContents) && (userQuery.Trim().Length == 0))
                 fDisplayContents = false;
         }
 
@@ -354,7 +372,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
             foreach (string fileName in fileList)
             {
                 // The colon is part of the key, so only a name directly followed by ':' counts as
-                // a hit.
+                // a hit, and only at the start of a line.
                 string strFind = string.Format("{0}:", fileName);
 
                 int iPos = 0;
@@ -367,8 +385,11 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                     // contribute several hits.
                     if (find != -1)
                     {
-                        listPos.Add(find);
-                        dictFilePos.Add(find, strFind);
+                        if (find == 0 || strResult[find - 1] == '\n')
+                        {
+                            listPos.Add(find);
+                            dictFilePos.Add(find, strFind);
+                        }
                         iPos = find + strFind.Length;
                     }
                     else
@@ -420,18 +441,20 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                         int iLineNumEnd = strResult.IndexOf(':', iLineNumStart + 1);
                         if (iLineNumEnd != -1)
                         {
+                            bool bLineNum = true;
                             for (int i = iLineNumStart + 1; i < iLineNumEnd; i++)
                             {
                                 int iFind = strResult[i] - '0';
                                 if (iFind < 0 || iFind > 9)
                                 {
+                                    bLineNum = false;
                                     break;
                                 }
                             }
 
                             // Drops the colon and lowercases to match the dictMatchedResult keys.
                             string strKeyLowerCase = strKey.Substring(0, strKey.Length - 1).ToLower();
-                            if (dictMatchedResult.ContainsKey(strKeyLowerCase))
+                            if (bLineNum && dictMatchedResult.ContainsKey(strKeyLowerCase))
                             {
                                 FileMatchResult fmr = dictMatchedResult[strKeyLowerCase];
 
@@ -558,10 +581,10 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                       (fileNameLine.IndexOf(".cs") != -1 ||           // .cs file type                                           
                        fileNameLine.IndexOf(".vb") != -1)             // .vb file type                                           
                     {
-                        // On line 1 of a .cs or .vb file, the first three bytes of the text in
-                        // Encoding.Default are dropped as the preamble. Later lines are taken as
-                        // they are.
-                        if (lineNumber == 1)
+                        // On line 1 of a .cs or .vb file that starts with a byte order mark,
+                        // the first three bytes of the text in Encoding.Default are dropped as
+                        // the preamble. Other lines are taken as they are.
+                        if (lineNumber == 1 && line.Substring(indexSep + 1).StartsWith('\uFEFF'))
                         {
                             string str1 = line.Substring(indexSep + 1);
                             Encoding MyEncoding = Encoding.Default;
@@ -585,6 +608,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                 }
             }
             str.Close();
+            p.Close();
             
             if (sbLeaked.Length != 0)
             {
@@ -720,8 +744,12 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
             else
                 si.Arguments = "/N ";
 
+            // find.exe takes one search string, the first term; it holds the whole query.
             foreach (String term in termList)
+            {
                 si.Arguments = si.Arguments + "\"" + term + "\" ";
+                break;
+            }
 
 
             foreach (String target in fileList)
@@ -818,6 +846,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                     }
                 }
                 str.Close();
+                p.Close();
                 if (bWriteLog)
                     m_objStreamWriter.WriteLine("end DisplayMatchingLines");
             }
@@ -985,10 +1014,10 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                     }
                 }
 
-                if (count != fileList.Count)
+                if (count != fileList.Count || regSearch)
                 {
-                    // Rewrites the output file with the remaining names, which findstr's /F then
-                    // reads.
+                    // Rewrites the output file with the remaining names, the /dest ones among
+                    // them, which findstr's /F then reads.
                     WriteFileList(fileList);
                 }
 
@@ -1063,9 +1092,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                 if (bWriteLog)                
                     m_objStreamWriter.WriteLine(strContent);                
 
-                // Encoding.ASCII turns every non-ASCII character into '?', including characters in
-                // file names.
-                File.WriteAllBytes(outputFile, Encoding.ASCII.GetBytes(strContent));
+                File.WriteAllBytes(outputFile, fileNameEncoding.GetBytes(strContent));
             }
             catch (Exception e)
             {
@@ -1074,7 +1101,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                 {
                     // On failure the output file holds only the exception message, with no count
                     // line before it.
-                    File.WriteAllBytes(outputFile, Encoding.ASCII.GetBytes(e.Message));
+                    File.WriteAllBytes(outputFile, fileNameEncoding.GetBytes(e.Message));
                 }
                 catch{}
 
@@ -1107,7 +1134,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                 sb.AppendLine(fileName);
             }
 
-            File.WriteAllBytes(outputFile, Encoding.ASCII.GetBytes(sb.ToString()));
+            File.WriteAllBytes(outputFile, fileNameEncoding.GetBytes(sb.ToString()));
         }
     }
 }

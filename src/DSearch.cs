@@ -360,7 +360,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                     m_objStreamWriter.WriteLine(strLog);
                 }
 
-                SerachInFindstr(si, fileList);
+                SearchInFindstr(si, fileList);
             }
         }
 
@@ -410,7 +410,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
         //some files are not in fileList, because the .fileName is ""
         static private void SearchLeakedResult(string strResult, StringCollection fileList)
         {
-            // Reparses lines that SerachInFindstr set aside. It splits them at known "name:"
+            // Reparses lines that SearchInFindstr set aside. It splits them at known "name:"
             // prefixes instead of at the first two colons, and appends each recovered line to its
             // file's list.
             if (bWriteLog)
@@ -490,7 +490,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
             }
         }
 
-        static private void SerachInFindstr(ProcessStartInfo si, StringCollection fileList)
+        static private void SearchInFindstr(ProcessStartInfo si, StringCollection fileList)
         {
             Process p = Process.Start(si);
             StreamReader str = p.StandardOutput;
@@ -616,11 +616,11 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
             }
 
             if (bWriteLog)
-                m_objStreamWriter.WriteLine("end SerachInFindstr");
+                m_objStreamWriter.WriteLine("end SearchInFindstr");
 
         }
 
-        static private void SerachInCharpCode(StringCollection fileList)
+        static private void SearchInCSharpCode(StringCollection fileList)
         {
             string[] strLine;
             string fileNameLineData = "";

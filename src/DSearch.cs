@@ -114,7 +114,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
         {
             int queryParts = 0;
             string userText = "";
-            string strCommonPath = Environment.CommandLine;
+            string strCommandLine = Environment.CommandLine;
             // The argument before args[i] and where it starts on the raw command line: first the
             // program path, then each argument looked up after the one before it.
             string strPrevArg = Environment.GetCommandLineArgs()[0];
@@ -225,7 +225,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                             // splitting. Each later word does this again: "ds /s big dogs" gives
                             // the terms "big dogs" and then "dogs".
                             string strMark = "\"" + strPrevArg + "\"";
-                            int iStringStart = strCommonPath.IndexOf(strMark, Math.Max(0, iPrevArg - 1));
+                            int iStringStart = strCommandLine.IndexOf(strMark, Math.Max(0, iPrevArg - 1));
                             if (iStringStart >= 0)
                             {
                                 bfound = true;
@@ -233,7 +233,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                             else
                             {
                                 strMark = strPrevArg;
-                                iStringStart = strCommonPath.IndexOf(strMark, iPrevArg);
+                                iStringStart = strCommandLine.IndexOf(strMark, iPrevArg);
                                 if (iStringStart >= 0)
                                 {
                                     bfound = true;
@@ -246,7 +246,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
 
                             if (bfound)
                             {
-                                string strRest = strCommonPath.Substring(iStringStart + strMark.Length, strCommonPath.Length - iStringStart - strMark.Length).Trim();
+                                string strRest = strCommandLine.Substring(iStringStart + strMark.Length, strCommandLine.Length - iStringStart - strMark.Length).Trim();
                                 for (int j = i + 1; j < args.Length; j++)
                                 {
                                     int iSwitch = (strRest + " ").IndexOf(" " + args[j] + " ");
@@ -289,7 +289,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                             break;
                         }
                 }
-                int iArg = strCommonPath.IndexOf(args[i], Math.Min(iPrevArg + strPrevArg.Length, strCommonPath.Length));
+                int iArg = strCommandLine.IndexOf(args[i], Math.Min(iPrevArg + strPrevArg.Length, strCommandLine.Length));
                 if (iArg >= 0)
                     iPrevArg = iArg;
                 strPrevArg = args[i];
@@ -305,7 +305,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                     File.Delete(m_strLogPath);
                 FileInfo myFileInfo = new FileInfo(m_strLogPath);
                 m_objStreamWriter = myFileInfo.CreateText();
-                m_objStreamWriter.WriteLine(strCommonPath);
+                m_objStreamWriter.WriteLine(strCommandLine);
             }
 
             //if /d is specified, we assume that they want a ranked search. So, if there is no user query, we turn off /d, since there is no ranking to do.

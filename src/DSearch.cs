@@ -1043,7 +1043,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                 {
                     if (kvp.Key != null && kvp.Value != null)
                     {
-                        FileMatchResult fmr = (FileMatchResult)kvp.Value;
+                        FileMatchResult fmr = kvp.Value;
                         if (fmr.bMatched)
                         {
                             // Each matched file is written as "name:count", followed by one
@@ -1059,11 +1059,11 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                                 // number is below the first, it is printed first and skipped at
                                 // the end: numbers 5, 7, 2 print as [2], [5], [7]. Only the last
                                 // entry is ever moved.
-                                LineInfo liFirst = (LineInfo)fmr.listLineInfo[LineCount - 1];
-                                LineInfo liLast = (LineInfo)fmr.listLineInfo[0];
-                                if (liFirst.num < liLast.num)
+                                LineInfo liLast = fmr.listLineInfo[LineCount - 1];
+                                LineInfo liFirst = fmr.listLineInfo[0];
+                                if (liLast.num < liFirst.num)
                                 {
-                                    sb.AppendLine(string.Format("[{0}]{1}", liFirst.num, liFirst.content));
+                                    sb.AppendLine(string.Format("[{0}]{1}", liLast.num, liLast.content));
                                     bDisplayLastLine = true;
                                 }
                             }
@@ -1075,7 +1075,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                                     break;
                                 }
 
-                                LineInfo li = (LineInfo)fmr.listLineInfo[i];
+                                LineInfo li = fmr.listLineInfo[i];
                                 sb.AppendLine(string.Format("[{0}]{1}", li.num, li.content));
                             }
 

@@ -587,8 +587,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                         if (lineNumber == 1 && line.Substring(indexSep + 1).StartsWith('\uFEFF'))
                         {
                             string str1 = line.Substring(indexSep + 1);
-                            Encoding MyEncoding = Encoding.Default;
-                            byte[] MyCharByte = MyEncoding.GetBytes(str1);
+                            byte[] MyCharByte = Encoding.Default.GetBytes(str1);
                             byte[] MyCharByteUTF8 = new byte[MyCharByte.Length - 3];
                             for (int i = 0; i < MyCharByte.Length - 3; i++)           // cut off the phrase of preamble 
                             {
@@ -636,7 +635,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
             string strSearch = "";
             foreach (string term in termList)
             {
-                strSearch = string.Format("{0}", term);
+                strSearch = term;
                 break;
             }
 
@@ -706,8 +705,7 @@ namespace Microsoft.Samples.WindowsSearch.DSearch
                                 if (flag == 1)
                                 {
                                     string strUTF16 = strLine[j];
-                                    Encoding MyEncoding = Encoding.Default;
-                                    byte[] MyCharByte = MyEncoding.GetBytes(strUTF16);
+                                    byte[] MyCharByte = Encoding.Default.GetBytes(strUTF16);
                                     byte[] MyCharByteUTF8 = new byte[MyCharByte.Length - 3];
                                     for (int k = 0; k < MyCharByte.Length - 3; k++)           // cut off the phrase of preamble 
                                     {
